@@ -10,6 +10,7 @@
  */
 using System.Net;
 using System.Text.Json;
+using EPiServer.ServiceLocation;
 using Episerver.Marketing.Common;
 using Episerver.Marketing.Common.Exceptions;
 using Episerver.Marketing.Common.Helpers;
@@ -21,6 +22,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
     /// <summary>
     /// Implementation of the HubSpot service.
     /// </summary>
+    [ServiceConfiguration(typeof(IHubSpotService))]
     public class HubSpotService : IHubSpotService
     {
         /// <summary>

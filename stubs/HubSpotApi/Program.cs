@@ -1,0 +1,2 @@
+// Stand-in for HubSpot's contacts API: see HubSpotApiServer.
+HubSpotApi.HubSpotApiServer.Build(args).Run();
