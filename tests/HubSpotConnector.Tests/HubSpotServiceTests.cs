@@ -73,6 +73,12 @@ namespace HubSpotConnector.Tests
                 Assert.Contains(new KeyValuePair<string, string>("firstname", "Ada"), contact);
                 Assert.DoesNotContain(contact, field => field.Key == "lastname");
             }
+
+            // An email with a character that URLs reserve still names that one contact.
+            var otherVid = _service.SaveContact(instanceId, new Dictionary<string, string> { ["email"] = "ann#2@example.com" });
+            var other = _service.GetContact(instanceId, new Dictionary<string, object> { ["email"] = "ann#2@example.com" });
+            Assert.Equal(new KeyValuePair<string, string>("vid", otherVid), other[0]);
+            Assert.Contains(new KeyValuePair<string, string>("email", "ann#2@example.com"), other);
         }
 
         [Fact]

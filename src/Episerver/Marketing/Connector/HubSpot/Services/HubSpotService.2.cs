@@ -191,20 +191,20 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             switch (lookupType)
             {  // clean up lookup string for HubSpot
                 case "vid":
-                    lookup = "vid/" + lookup;
+                    lookup = "vid/" + Uri.EscapeDataString(lookup);
                     break;
                 case "utk":
-                    lookup = "utk/" + lookup;
+                    lookup = "utk/" + Uri.EscapeDataString(lookup);
                     break;
                 default:
                     if (lookup.IndexOf('@') > 0)     // if @ not found, indexof function returns -1 so search only when fields starts after the 0th position.
-                    { lookup = "email/" + lookup; }
+                    { lookup = "email/" + Uri.EscapeDataString(lookup); }
                     else
-                    { lookup = "utk/" + lookup; }    // utk is default
+                    { lookup = "utk/" + Uri.EscapeDataString(lookup); }    // utk is default
                     break;
             }
 
-            // The lookup value goes into the path without escaping.
+            // The lookup value goes into the path escaped.
             var u = string.Format("https://api.hubapi.com/contacts/v1/contact/{0}/profile", lookup);
             // Set web request method
             var method = "GET";
@@ -278,7 +278,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
 
             //create/update user based on field values
             var post_data = PropToJSON(FieldProperty);
-            var u = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + email + "/";
+            var u = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + Uri.EscapeDataString(email) + "/";
             var method = "POST";
 
             //call HubSpot to create/update contact            

@@ -199,18 +199,18 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             switch (lookupType)
             {
                 case "vid":
-                    lookupValue = $"vid/{lookupValue}";
+                    lookupValue = $"vid/{Uri.EscapeDataString(lookupValue)}";
                     break;
                 case "utk":
-                    lookupValue = $"utk/{lookupValue}";
+                    lookupValue = $"utk/{Uri.EscapeDataString(lookupValue)}";
                     break;
                 default:
                     if (lookupValue.IndexOf('@') > 0)
                     {
-                        lookupValue = $"email/{lookupValue}";
+                        lookupValue = $"email/{Uri.EscapeDataString(lookupValue)}";
                         break;
                     }
-                    lookupValue = $"utk/{lookupValue}";
+                    lookupValue = $"utk/{Uri.EscapeDataString(lookupValue)}";
                     break;
             }
 
@@ -300,9 +300,9 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             }
 
             var body = PropToJSON(props);
-            // The email becomes part of the path; with no email field the URL ends in email//.
+            // The email becomes an escaped part of the path; with no email field the URL ends in email//.
             var url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" +
-                      contactEmail + "/";
+                      Uri.EscapeDataString(contactEmail) + "/";
             const string method = WebRequestMethods.Http.Post;
 
             // The Deserailize function should never return null so if it blows up there's a problem with the response.

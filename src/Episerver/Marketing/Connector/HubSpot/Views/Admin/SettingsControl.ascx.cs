@@ -44,14 +44,16 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
         {
             base.OnPreRender(e);
             // Any exception while loading credentials, including a connector that is not a
-            // HubSpotConnector and so reaches SetData as null, is swallowed, and the page renders
-            // with whatever the fields already hold.
+            // HubSpotConnector and so reaches SetData as null, puts its message into the error
+            // element, and the page renders with whatever the fields already hold.
             try
             {
                 SetData(Connector as HubSpotConnector);
             }
-            catch
+            catch (Exception ex)
             {
+                pErrorMessage.Visible = true;
+                pErrorMessage.InnerText = ex.Message;
             }
         }
 
