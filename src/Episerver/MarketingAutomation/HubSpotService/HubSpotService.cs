@@ -189,19 +189,19 @@ namespace EPiServer.MarketingAutomation.HubSpotService
             switch (searchType)
             {
                 case "vid":
-                    lookupkey = "vid/" + lookupkey;
+                    lookupkey = "vid/" + Uri.EscapeDataString(lookupkey);
                     break;
                 case "utk":
-                    lookupkey = "utk/" + lookupkey;
+                    lookupkey = "utk/" + Uri.EscapeDataString(lookupkey);
                     break;
                 default:
                     if (lookupkey.IndexOf('@') > 0)
                     {
-                        lookupkey = "email/" + lookupkey;
+                        lookupkey = "email/" + Uri.EscapeDataString(lookupkey);
                     }
                     else
                     {
-                        lookupkey = "utk/" + lookupkey;
+                        lookupkey = "utk/" + Uri.EscapeDataString(lookupkey);
                     }
                     break;
             }
@@ -284,8 +284,8 @@ namespace EPiServer.MarketingAutomation.HubSpotService
 
             string jsondata = PropToJSON(props);
             // Creates the contact when no record has this e-mail, otherwise updates it. The
-            // address is put into the path as given.
-            string url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + email + "/";
+            // address is put into the path escaped.
+            string url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + Uri.EscapeDataString(email) + "/";
             string method = "POST";
 
             string jsonResult = CallHubSpot(url, method, jsondata);
