@@ -55,8 +55,8 @@ namespace Episerver.Marketing.Connector.HubSpot.Internal
         {
             try
             {
-                string eString = "";
-                var hubcredentials = new ConnectorCredentials
+                string errorMessage = "";
+                var credentials = new ConnectorCredentials
                 {
                     ConnectorId = model.ConnectorId,
                     ConnectorInstanceId = model.ConnectorInstanceId,
@@ -69,52 +69,49 @@ namespace Episerver.Marketing.Connector.HubSpot.Internal
 
                 // The token test runs only after the field checks, and saving only after the token
                 // is accepted, so a token HubSpot answers with a 401 is never stored.
-                if (HasValidFields(hubcredentials, ref eString))
+                if (HasValidFields(credentials, ref errorMessage))
                 {
                     // Login returns false only on a 401; other connection failures throw and are
                     // caught below.
-                    if (TestCredentials(hubcredentials.GetStringValue(Services.HubSpotService.AccessToken)))
+                    if (TestCredentials(credentials.GetStringValue(Services.HubSpotService.AccessToken)))
                     {
-                    if (_marketingConnectorManager.SaveConnectorCredentials(hubcredentials))
+                    if (_marketingConnectorManager.SaveConnectorCredentials(credentials))
                         {
                             return Ok();
                         }
                         else
                         {
-                            eString = _localizationService.GetString("/episerver/hubspot/admin/saveerror");
-                            return BadRequest(eString);
+                            return BadRequest(_localizationService.GetString("/episerver/hubspot/admin/saveerror"));
                         }
                     }
                     else
                     {
-                        eString = _localizationService.GetString("/episerver/hubspot/admin/errorauthenticating");
-                        return BadRequest(eString);
+                        return BadRequest(_localizationService.GetString("/episerver/hubspot/admin/errorauthenticating"));
                     }
                 }
                 else
                 {
-                    return BadRequest(eString);
+                    return BadRequest(errorMessage);
                 }
             }
             catch (Exception ex)
             {
                 // Exceptions end here as a 400 with the save-error text, including a null name or
                 // token hitting Trim or ToString in HasValidFields.
-                string sValue = _localizationService.GetString("/episerver/hubspot/admin/saveerror", ex.Message);
-                return BadRequest(sValue);
+                return BadRequest(_localizationService.GetString("/episerver/hubspot/admin/saveerror", ex.Message));
             }
         }
 
-        private bool TestCredentials(string apiKey)
+        private bool TestCredentials(string accessToken)
         {
-            return _hubSpotService.Login(apiKey);
+            return _hubSpotService.Login(accessToken);
         }
 
         private bool HasValidFields(ConnectorCredentials credentials, ref string errorString)
         {
             // Preset so that a blank name or token returns the generic save-error message;
             // IsConnectorNameValid receives the same ref and can replace it.
-            errorString = _localizationService.GetString($"/episerver/hubspot/admin/saveerror");
+            errorString = _localizationService.GetString("/episerver/hubspot/admin/saveerror");
             // The checks short-circuit in order, so IsConnectorNameValid runs only for a non-blank
             // name and token; Trim makes whitespace-only values fail.
             if (
