@@ -62,7 +62,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
         public virtual Dictionary<Guid, ConnectorCredentials> Credentials => _marketingConnectorManager.GetActiveConnectorCredentials(Constants.HubSpotConnectorId);
 
         /// <summary>
-        /// This function validates that the client was able to sign in using the provided API Key.
+        /// This function validates that the client was able to sign in using the saved access token.
         /// </summary>
         /// <param name="instanceId"></param>
         /// <returns>Returns true if login succeeds else otherwise.</returns>
@@ -101,10 +101,10 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
         }
 
         /// <summary>
-        /// This function validates that the client was able to sign in using the provided API Key.
-        /// Overload that takes an API key as a string
+        /// This function validates that the client was able to sign in using the provided access token.
+        /// Overload that takes an access token as a string
         /// </summary>
-        /// <param name="accessToken">API Key used to login.</param>
+        /// <param name="accessToken">Access token used to login.</param>
         /// <returns>Returns true if login succeeds else otherwise.</returns>
         public bool Login(string accessToken)
         {
@@ -152,8 +152,8 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             var options = JsonOptions.GetJsonSerializerOptions(o => o.Converters.Add(new ListKeyValuePairConverter()));
             // The deserialized pairs are filtered so only those keyed "name" are used, each value
             // taken as a field name.
-            var l = JsonSerializer.Deserialize<List<KeyValuePair<string, string>>>(response, options).Where(x => x.Key.Equals("name"));
-            foreach (var field in l)
+            var nameFields = JsonSerializer.Deserialize<List<KeyValuePair<string, string>>>(response, options).Where(x => x.Key.Equals("name"));
+            foreach (var field in nameFields)
             {
                 // Skips names beginning with "hs_" and drops repeats, so each kept name appears
                 // once with itself as both key and label. Example: names firstname,
@@ -192,7 +192,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             foreach (var item in lookupCriteria)
             {
                 lookupValue = item.Value.ToString();
-                lookupType = item.Key.ToString();
+                lookupType = item.Key;
                 break;
             }
 
@@ -269,21 +269,21 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
         /// Saves a contact to hubspot.
         /// </summary>
         /// <param name="instanceId">The instance Id credentials to use.</param>
-        /// <param name="Fields">The fields to use when saving.</param>
+        /// <param name="fields">The fields to use when saving.</param>
         /// <returns>The VID of the saved contact.</returns>
         /// <example>
         /// http://developers.hubspot.com/docs/endpoint/contacts/contacts/create-or-update
         /// </example>
         /// <remarks>This method should not need to be updated since we are dealing with a HubSpot api that is not based on versions.</remarks>
-        public string SaveContact(Guid instanceId, Dictionary<string, string> Fields)
+        public string SaveContact(Guid instanceId, Dictionary<string, string> fields)
         {
-            if (Fields == null)
+            if (fields == null)
             {
-                throw new ArgumentNullException(nameof(Fields));
+                throw new ArgumentNullException(nameof(fields));
             }
             var contactEmail = string.Empty;
             var props = new List<props>();
-            foreach (var field in Fields)
+            foreach (var field in fields)
             {
                 // Null values are dropped, so they are neither sent nor used as the email.
                 if (field.Value != null)
@@ -303,10 +303,9 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             // The email becomes an escaped part of the path; with no email field the URL ends in email//.
             var url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" +
                       Uri.EscapeDataString(contactEmail) + "/";
-            const string method = WebRequestMethods.Http.Post;
 
             // The Deserailize function should never return null so if it blows up there's a problem with the response.
-            var response = CallHubSpot(url, method, instanceId, body);
+            var response = CallHubSpot(url, WebRequestMethods.Http.Post, instanceId, body);
             var options = JsonOptions.GetJsonSerializerOptions(o => o.Converters.Add(new DictionaryStringObjectJsonConverter()));
             // Reads vid from the response and returns its string form; the indexer throws
             // KeyNotFoundException when vid is absent.
@@ -336,11 +335,10 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             //http://developers.hubspot.com/docs/endpoint/contacts/contacts/update
             var body = PropToJSON(props);
             var url = "https://api.hubapi.com/contacts/v1/contact/vid/" + vid + "/profile/";
-            const string method = WebRequestMethods.Http.Post;
 
             // The response body is discarded; success is signalled only by the absence of an
             // exception.
-            CallHubSpot(url, method, instanceId, body);
+            CallHubSpot(url, WebRequestMethods.Http.Post, instanceId, body);
             // Returns the caller's vid unchanged rather than one read from HubSpot.
             return vid;
         }
@@ -369,10 +367,10 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             };
 
             string response;
-            // Exact, case-sensitive match on "POST", the value of WebRequestMethods.Http.Post.
+            // Exact, case-sensitive match on WebRequestMethods.Http.Post, "POST".
             // Every other method string, including PUT or lower-case post, is sent as a GET and
             // package is ignored.
-            if (method == "POST")
+            if (method == WebRequestMethods.Http.Post)
             {
                 response = _clientHelper.HttpPostData(apiurl, null, null, header, package);
             }
@@ -387,18 +385,18 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
         {
             // Builds the body by hand in the shape { "properties" : [
             // {"property":name,"value":text}, ... ] }.
-            var Json = "";
-            Json += "{ \"properties\" : [";
+            var json = "";
+            json += "{ \"properties\" : [";
             foreach (var p in ps)
             {
-                Json += "{\"property\":\"" + JsonEncodedText.Encode(p.property ?? "").ToString() + "\",\"value\":\"" + (p.value != null ? JsonEncodedText.Encode(p.value.ToString() ?? "").ToString() : "") + "\"},";
+                json += "{\"property\":\"" + JsonEncodedText.Encode(p.property ?? "").ToString() + "\",\"value\":\"" + (p.value != null ? JsonEncodedText.Encode(p.value.ToString() ?? "").ToString() : "") + "\"},";
             }
 
             // Removes the comma after the last element; with no properties the result is {
             // "properties" : [] } followed by a space.
-            Json = Json.TrimEnd(',') + "] } ";
+            json = json.TrimEnd(',') + "] } ";
 
-            return Json;
+            return json;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
         /// The parameter is sent as a bearer token; the controller passes HubSpotModel.AccessToken
         /// here before anything is saved.
         /// </summary>
-        bool Login(string apiKey);
+        bool Login(string accessToken);
 
         /// <summary>
         /// Calls HubSpot and retrieves a generic object hash of the contact fields.
