@@ -44,7 +44,7 @@ namespace Episerver.Marketing.Connector.HubSpot.SchemaUpdater
         /// </summary>
         protected override IMarketingConnector _marketingConnector => ActivatorUtilities.CreateInstance<HubSpotConnector>(ServiceLocator.Current);
 
-        public SchemaUpdater(EPiServer.Data.IDatabaseExecutor databaseHandler, ScriptExecutor scriptExecutor) : base(databaseHandler, scriptExecutor)
+        public SchemaUpdater(IDatabaseExecutor databaseHandler, ScriptExecutor scriptExecutor) : base(databaseHandler, scriptExecutor)
         {
         }
 
