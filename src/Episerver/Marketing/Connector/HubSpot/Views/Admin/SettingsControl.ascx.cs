@@ -1,6 +1,6 @@
 /*
  * Shows and saves the connector's name and access token. On pre-render, SetData loads the stored
- * credentials for the connector instance into the shared currentCrendentials field and fills the
+ * credentials for the connector instance into the shared currentCredentials field and fills the
  * name and token boxes from them. On save, SaveClick checks the fields and then decides whether
  * the credentials are new or only have a changed token. It verifies the token with the connector
  * before the credential manager persists it. The outcome is shown in the status or error element.
@@ -35,7 +35,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
         /// Stored credentials for this connector instance, or null when none are loaded; a null
         /// value is what lets IsNewCredentials treat a save as a first save.
         /// </summary>
-        private ConnectorCredentials currentCrendentials;
+        private ConnectorCredentials currentCredentials;
         /// <summary>
         /// Handles the PreRender event of the Page control.
         /// </summary>
@@ -87,7 +87,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
 
                         // New credentials combine the typed name with the connector's Id and
                         // InstanceId, and the token is their only credential field.
-                        currentCrendentials = new ConnectorCredentials
+                        currentCredentials = new ConnectorCredentials
                         {
                             ConnectorName = uxConnectorName.Text,
                             ConnectorId = Connector.Id,
@@ -97,12 +97,12 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
 
                         performSave = true;
                     }
-                    else if (IsCurrentCrendentialsModified())
+                    else if (IsCurrentCredentialsModified())
                     {
                         // Only the token is written into the loaded credentials; a form where just
                         // the connector name differs does not reach this branch and so triggers no
                         // save.
-                        currentCrendentials.CredentialFields[accessToken] = uxAccessToken.Text;
+                        currentCredentials.CredentialFields[accessToken] = uxAccessToken.Text;
                         performSave = true;
                     }
 
@@ -117,7 +117,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
                             MarketingConnectorManager connectorManager = new MarketingConnectorManager();
                             // The manager's boolean result picks the success or save-error
                             // message, and base.SaveClick runs only after a successful save.
-                            if (connectorManager.SaveConnectorCredentials(currentCrendentials))
+                            if (connectorManager.SaveConnectorCredentials(currentCredentials))
                             {
                                 pStatusMessage.InnerText = LocalizationService.Current.GetString("/episerver/hubspot/admin/savesuccessful");
                                 pStatusMessage.Visible = true;
@@ -178,15 +178,15 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
         private void SetData(HubSpotConnector connector)
         {
             MarketingConnectorManager connectorManager = new MarketingConnectorManager();
-            // An empty instance id skips the lookup, so currentCrendentials keeps whatever value
+            // An empty instance id skips the lookup, so currentCredentials keeps whatever value
             // it already had and the new-connector description may be shown.
             if (connector.InstanceId != Guid.Empty)
             {
-                currentCrendentials = connectorManager.GetConnectorCredentials(connector.Id.ToString(),
+                currentCredentials = connectorManager.GetConnectorCredentials(connector.Id.ToString(),
                         connector.InstanceId.ToString());
             }
 
-            if (currentCrendentials != null)
+            if (currentCredentials != null)
             {
                 // On postback the typed value is kept unless it is blank or equal to the stored
                 // value, in which case the stored value is written back; for example, a cleared
@@ -200,9 +200,9 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
                     }
 
                     if (String.IsNullOrWhiteSpace(uxAccessToken.Text) ||
-                        uxAccessToken.Text == currentCrendentials.CredentialFields[accessToken].ToString())
+                        uxAccessToken.Text == currentCredentials.CredentialFields[accessToken].ToString())
                     {
-                        uxAccessToken.Text = currentCrendentials.CredentialFields[accessToken].ToString();
+                        uxAccessToken.Text = currentCredentials.CredentialFields[accessToken].ToString();
                     }
 
                     //Get the control description correct
@@ -221,10 +221,10 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
                 {
                     // On first load, the stored name and token are copied into the boxes, and the
                     // description shows the stored name.
-                    uxConnectorName.Text = currentCrendentials.ConnectorName;
-                    uxAccessToken.Text = currentCrendentials.CredentialFields[accessToken].ToString();
+                    uxConnectorName.Text = currentCredentials.ConnectorName;
+                    uxAccessToken.Text = currentCredentials.CredentialFields[accessToken].ToString();
                     controlDescription.InnerText = LocalizationService.Current.GetString(
-                            "/episerver/hubspot/admin/controldescription") + " " + currentCrendentials.ConnectorName;
+                            "/episerver/hubspot/admin/controldescription") + " " + currentCredentials.ConnectorName;
                 }
             }
             else
@@ -286,12 +286,12 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
         /// <returns>
         ///   True in the case that the credentials were modified otherwise false.
         /// </returns>
-        private bool IsCurrentCrendentialsModified()
+        private bool IsCurrentCredentialsModified()
         {
             // Compares only the token. In SaveClick this runs only when IsNewCredentials was false
-            // with a non-blank token, which HasValidFields guarantees, so currentCrendentials is
+            // with a non-blank token, which HasValidFields guarantees, so currentCredentials is
             // non-null here.
-            return currentCrendentials.CredentialFields[accessToken].ToString() != uxAccessToken.Text;
+            return currentCredentials.CredentialFields[accessToken].ToString() != uxAccessToken.Text;
         }
 
         /// <summary>
@@ -302,7 +302,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Views.Admin
         {
             // A blank token never counts as new, but HasValidFields already rejects such a token
             // before SaveClick calls this.
-            return currentCrendentials == null && !String.IsNullOrWhiteSpace(uxAccessToken.Text);
+            return currentCredentials == null && !String.IsNullOrWhiteSpace(uxAccessToken.Text);
         }
     }
 }
