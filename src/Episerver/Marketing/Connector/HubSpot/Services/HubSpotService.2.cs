@@ -147,9 +147,9 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             });
             // Only pairs whose key is "name" are kept, so each property contributes its field name
             // and nothing else.
-            var _SubscribedListDefinition = JsonSerializer.Deserialize<List<KeyValuePair<string, string>>>(result, serializerOptions)
+            var nameFields = JsonSerializer.Deserialize<List<KeyValuePair<string, string>>>(result, serializerOptions)
                                                           .Where(x => x.Key.Equals("name"));
-            foreach (KeyValuePair<string, string> value in _SubscribedListDefinition)
+            foreach (KeyValuePair<string, string> value in nameFields)
             {
                 // Names are deduplicated, and names starting with "hs_" are dropped; key and value
                 // are both the raw property name.
@@ -205,17 +205,15 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             }
 
             // The lookup value goes into the path escaped.
-            var u = string.Format("https://api.hubapi.com/contacts/v1/contact/{0}/profile", lookup);
-            // Set web request method
-            var method = "GET";
+            var url = string.Format("https://api.hubapi.com/contacts/v1/contact/{0}/profile", lookup);
 
             // Call HubSpot to get Contacts.
-            var response = CallHubSpot(u, method, instanceId);
+            var response = CallHubSpot(url, "GET", instanceId);
             // convert the JSON response to XML so it is easier to handle
-            var json = Json.JsonConvert.DeserializeXmlNode("{EPiServerHubSpot:" + response + "}");
+            var xml = Json.JsonConvert.DeserializeXmlNode("{EPiServerHubSpot:" + response + "}");
             // Matches only a top-level "properties" object; a response without one returns an
             // empty list.
-            var xmlProperties = json.SelectNodes("EPiServerHubSpot/properties");
+            var xmlProperties = xml.SelectNodes("EPiServerHubSpot/properties");
 
             foreach (XmlNode property in xmlProperties)
             {
@@ -264,7 +262,7 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
             }
 
             var email = string.Empty;
-            var FieldProperty = new List<props>();     //use generic collection below
+            var properties = new List<props>();     //use generic collection below
             foreach (KeyValuePair<string, string> field in Fields)
             {
                 if (field.Value != null)
@@ -272,17 +270,16 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
                     if (field.Key.ToLower() == "email")
                     { email = field.Value; }
                     // The email field is also sent as a property, not only used in the URL.
-                    FieldProperty.Add(new props(field.Key, field.Value));
+                    properties.Add(new props(field.Key, field.Value));
                 }
             }
 
             //create/update user based on field values
-            var post_data = PropToJSON(FieldProperty);
-            var u = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + Uri.EscapeDataString(email) + "/";
-            var method = "POST";
+            var post_data = PropToJSON(properties);
+            var url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + Uri.EscapeDataString(email) + "/";
 
             //call HubSpot to create/update contact            
-            var response = CallHubSpot(u, method, instanceId, post_data);
+            var response = CallHubSpot(url, "POST", instanceId, post_data);
             JsonSerializerOptions serializerOptions = JsonOptions.GetJsonSerializerOptions(o =>
             {
                 o.Converters.Add(new DictionaryStringObjectJsonConverter());
@@ -309,11 +306,10 @@ namespace Episerver.Marketing.Connector.HubSpot.Services
 
             //update user profile based on field values
             var post_data = PropToJSON(properties);
-            var u = "https://api.hubapi.com/contacts/v1/contact/vid/" + vid + "/profile/";
-            var method = "POST";
+            var url = "https://api.hubapi.com/contacts/v1/contact/vid/" + vid + "/profile/";
 
             //call HubSpot to update contact profile
-            CallHubSpot(u, method, instanceId, post_data);            
+            CallHubSpot(url, "POST", instanceId, post_data);            
 
             // Returns the given vid unchanged; the response body is ignored.
             return vid;
