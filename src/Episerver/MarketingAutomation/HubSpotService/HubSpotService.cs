@@ -207,9 +207,8 @@ namespace EPiServer.MarketingAutomation.HubSpotService
             }
 
             string url = string.Format("https://api.hubapi.com/contacts/v1/contact/{0}/profile", lookupkey);
-            string method = "GET";
 
-            string JSONresult = CallHubSpot(url, method);
+            string JSONresult = CallHubSpot(url, "GET");
 
             // The response is wrapped under a single named root because DeserializeXmlNode needs
             // one root element to produce an XML document.
@@ -227,18 +226,18 @@ namespace EPiServer.MarketingAutomation.HubSpotService
                     long.TryParse(thisNode.ParentNode["vid"].InnerText, out vid);
                     ContactKeyValues.Add(new KeyValuePair<string, string>("vid", vid.ToString()));
 
-                    foreach (XmlNode xn in thisNode.ChildNodes)
+                    foreach (XmlNode node in thisNode.ChildNodes)
                     {
-                        if (xn.HasChildNodes)
+                        if (node.HasChildNodes)
                         {
                             // Each property element is searched for its first child named "value",
                             // and that child's text becomes the property's value. A property
                             // without such a child is left out.
-                            foreach (XmlNode xs in xn.ChildNodes)
+                            foreach (XmlNode valueNode in node.ChildNodes)
                             {
-                                if (xs.Name == "value")
+                                if (valueNode.Name == "value")
                                 {
-                                    ContactKeyValues.Add(new KeyValuePair<string, string>(xn.Name, xs.InnerText));
+                                    ContactKeyValues.Add(new KeyValuePair<string, string>(node.Name, valueNode.InnerText));
                                     break;
                                 }
                             }
@@ -286,9 +285,8 @@ namespace EPiServer.MarketingAutomation.HubSpotService
             // Creates the contact when no record has this e-mail, otherwise updates it. The
             // address is put into the path escaped.
             string url = "https://api.hubapi.com/contacts/v1/contact/createOrUpdate/email/" + Uri.EscapeDataString(email) + "/";
-            string method = "POST";
 
-            string jsonResult = CallHubSpot(url, method, jsondata);
+            string jsonResult = CallHubSpot(url, "POST", jsondata);
 
             JavaScriptSerializer ser = new JavaScriptSerializer();
             ser.RegisterConverters(new[] { new HubSpotJSONConvertor() });
@@ -318,10 +316,9 @@ namespace EPiServer.MarketingAutomation.HubSpotService
             }
             string jsondata = PropToJSON(props);
             string posturl = "https://api.hubapi.com/contacts/v1/contact/vid/" + vid + "/profile/";
-            string method = "POST";
 
             // The response body is discarded; the vid passed in is returned unchanged.
-            CallHubSpot(posturl, method, jsondata);
+            CallHubSpot(posturl, "POST", jsondata);
 
             return vid;
         }
